@@ -11,8 +11,8 @@ internal static class LauncherConfiguration
     private static readonly Uri ProductionNewsFeedUri =
         new("https://game-launcher.example/launcher/news.json");
 
-    public static Uri ManifestUri => ProductionManifestUri;
-    public static Uri UpdateManifestUri => ProductionUpdateManifestUri;
+    public static Uri ManifestUri => FromBaseUri("manifest.json") ?? ProductionManifestUri;
+    public static Uri UpdateManifestUri => FromBaseUri("update.json") ?? ProductionUpdateManifestUri;
     /// <summary>
     /// This must stay equal to the newClient path in MigrateLegacyInstallation.
     /// </summary>
@@ -20,7 +20,15 @@ internal static class LauncherConfiguration
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "RalteVex", "Client");
 
-    public static Uri NewsFeedUri => ProductionNewsFeedUri;
+    public static Uri NewsFeedUri => FromBaseUri("news.json") ?? ProductionNewsFeedUri;
+
+    /// <summary>
+    /// LAUNCHER_BASE_URI, when set, points the launcher at other servers, such as the local stand-in.
+    /// </summary>
+    private static Uri? FromBaseUri(string fileName) =>
+        Environment.GetEnvironmentVariable("LAUNCHER_BASE_URI") is { Length: > 0 } baseUri
+            ? new Uri(new Uri(baseUri), fileName)
+            : null;
 
     /// <summary>
     /// The client is moved only when the old folder exists and the new one does not, so the two

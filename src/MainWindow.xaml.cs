@@ -1,0 +1,45 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Launcher;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        // Each language shows its flag beside its name.
+        foreach (var language in FlagFactory.Languages)
+        {
+            var item = new StackPanel { Orientation = Orientation.Horizontal };
+            item.Children.Add(FlagFactory.CreateFlag(language));
+            item.Children.Add(new TextBlock { Text = language.Name, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+            LanguageBox.Items.Add(item);
+        }
+
+        Loaded += OnLoaded;
+    }
+
+    private async void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        await ShowNewsAsync();
+    }
+
+    private async Task ShowNewsAsync()
+    {
+        try
+        {
+            foreach (var item in await new NewsFeedService(LauncherConfiguration.NewsFeedUri).GetLatestAsync())
+            {
+                NewsPanel.Children.Add(new TextBlock { Text = item.Title, FontWeight = FontWeights.Bold });
+                NewsPanel.Children.Add(new TextBlock { Text = item.Description, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
+            }
+        }
+        catch (Exception)
+        {
+            // A failed feed leaves the rest of the window usable.
+            NewsPanel.Children.Add(new TextBlock { Text = "News are unavailable right now." });
+        }
+    }
+}
