@@ -136,7 +136,7 @@ internal static class LauncherUpdateApplier
         }
     }
 
-    private static void VerifyStagedUpdate( string path, long expectedLength, string expectedSha256 )
+    internal static void VerifyStagedUpdate( string path, long expectedLength, string expectedSha256 )
     {
         var file = new FileInfo( path );
         if ( file.Length != expectedLength )

@@ -24,6 +24,7 @@ public partial class MainWindow : Window
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         await ShowNewsAsync();
+        await PatchClientAsync();
     }
 
     private async Task ShowNewsAsync()
@@ -40,6 +41,26 @@ public partial class MainWindow : Window
         {
             // A failed feed leaves the rest of the window usable.
             NewsPanel.Children.Add(new TextBlock { Text = "News are unavailable right now." });
+        }
+    }
+
+    private async Task PatchClientAsync()
+    {
+        // Progress is created here, so its reports come back to the window's thread.
+        var progress = new Progress<PatchProgress>(report =>
+        {
+            PatchBar.Value = report.TotalPercent;
+            PatchStatus.Text = report.Status;
+        });
+        try
+        {
+            // Hashing the game files runs off the window's thread.
+            var patcher = new ClientPatcher(LauncherConfiguration.ManifestUri, LauncherConfiguration.ClientRoot);
+            await Task.Run(() => patcher.PatchAsync(progress));
+        }
+        catch (Exception exception)
+        {
+            PatchStatus.Text = exception.Message;
         }
     }
 }

@@ -28,6 +28,19 @@ internal sealed class StubServer : IDisposable
 
     public Uri this[string path] => new(BaseUri, path);
 
+    /// <summary>
+    /// Serves the files of the stand-in stubs/cdn, as the README's stub server does.
+    /// </summary>
+    public void AddCdnStub()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Launcher.slnx")))
+            root = Path.GetDirectoryName(root)!;
+        var cdn = Path.Combine(root, "stubs", "cdn");
+        foreach (var file in Directory.GetFiles(cdn, "*", SearchOption.AllDirectories))
+            Files[Path.GetRelativePath(cdn, file).Replace('\\', '/')] = File.ReadAllBytes(file);
+    }
+
     private async Task ServeAsync()
     {
         while (true)
