@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -23,8 +24,37 @@ public partial class MainWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (await StartUpdateAsync())
+            return;
         await ShowNewsAsync();
         await PatchClientAsync();
+    }
+
+    /// <summary>
+    /// Returns true when a newer launcher is staged and handed over, and this one shuts down so that
+    /// it can be replaced.
+    /// </summary>
+    private static async Task<bool> StartUpdateAsync()
+    {
+        try
+        {
+            var currentVersion = Assembly.GetExecutingAssembly().GetName().Version!;
+            var manifest = await LauncherUpdater.CheckAsync(LauncherConfiguration.UpdateManifestUri, currentVersion);
+            if (manifest is null)
+                return false;
+            var targetPath = Environment.ProcessPath
+                             ?? throw new InvalidOperationException("The launcher's executable is unknown.");
+            var update = await LauncherUpdater.DownloadAsync(manifest, targetPath);
+            LauncherUpdater.StartApply(update, targetPath);
+            Application.Current.Shutdown();
+            return true;
+        }
+        catch (Exception exception)
+        {
+            // A failed update check is logged, and the launcher goes on with news and patching.
+            LauncherUpdateApplier.LogFailure(exception);
+            return false;
+        }
     }
 
     private async Task ShowNewsAsync()

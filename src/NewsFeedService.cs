@@ -37,27 +37,7 @@ internal sealed class NewsFeedService
 
     public async Task<IReadOnlyList<NewsItem>> GetLatestAsync(CancellationToken cancellationToken = default)
     {
-        using var response = await Client.GetAsync(_feedUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        response.EnsureSuccessStatusCode();
-        // This rejects early only when the server declares a length; the loop below still enforces
-        // the cap when the header is absent or wrong.
-        if (response.Content.Headers.ContentLength is > MaxFeedBytes)
-            throw new InvalidDataException("Launcher news feed is too large.");
-        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-        using var limited = new MemoryStream();
-        var chunk = new byte[8192];
-        while (true)
-        {
-            var read = await source.ReadAsync(chunk, cancellationToken);
-            if (read == 0)
-                break;
-            // The cap is counted across chunks: a 65,536-byte body passes, 65,537 throws.
-            if (limited.Length + read > MaxFeedBytes)
-                throw new InvalidDataException("Launcher news feed is too large.");
-            await limited.WriteAsync(chunk.AsMemory(0, read), cancellationToken);
-        }
-        // Rewind so deserialization reads from the start.
-        limited.Position = 0;
+        using var limited = await ReadBoundedAsync(_feedUri, MaxFeedBytes, "Launcher news feed", cancellationToken);
         var feed = await JsonSerializer.DeserializeAsync<NewsFeed>(
                        limited,
                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true },
@@ -73,5 +53,34 @@ internal sealed class NewsFeedService
             .Take(2)
             .Select(item => new NewsItem(item.Title.Trim(), item.Description.Trim()))
             .ToArray();
+    }
+
+    /// <summary>
+    /// Reads a small document whole into memory, refusing it when it is over maxBytes.
+    /// </summary>
+    internal static async Task<MemoryStream> ReadBoundedAsync(Uri uri, int maxBytes, string documentName, CancellationToken cancellationToken)
+    {
+        using var response = await Client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        // This rejects early only when the server declares a length; the loop below still enforces
+        // the cap when the header is absent or wrong.
+        if (response.Content.Headers.ContentLength > maxBytes)
+            throw new InvalidDataException(documentName + " is too large.");
+        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+        var limited = new MemoryStream();
+        var chunk = new byte[8192];
+        while (true)
+        {
+            var read = await source.ReadAsync(chunk, cancellationToken);
+            if (read == 0)
+                break;
+            // The cap is counted across chunks: a body of exactly maxBytes passes, one byte more throws.
+            if (limited.Length + read > maxBytes)
+                throw new InvalidDataException(documentName + " is too large.");
+            await limited.WriteAsync(chunk.AsMemory(0, read), cancellationToken);
+        }
+        // Rewind so deserialization reads from the start.
+        limited.Position = 0;
+        return limited;
     }
 }
